@@ -43,10 +43,16 @@ namespace ValvoDex.Supermarket.Tests
                 host.Command("key F9");
                 Assert.Contains("[AUDIT] Cleared pending actions: 1", Log);
                 Assert.EndsWith("[banner hidden]\n", output.ToString());
+                // A change of host forgets the learnt call and resets the clock.
+                Mirror.NetworkServer.activeHost = false; host.Frame(); Mirror.NetworkServer.activeHost = true;
+                host.Command("key F8");
+                Assert.Contains("[AUDIT] Skipped (Waiting for the shop clock to advance.): test key", Log);
+                Until(() => Log.Contains("[AUDIT] Action test key: skipped: send the setup line in the host's game chat first"), () => host.Command("key F8"));
                 Assert.True(Hooked());
             }
             finally { host.Dispose(); }
             Assert.False(Hooked());
+            Until(() => Log.Contains("[AUDIT] TikFinity disconnected"));
         }
         [Fact]
         public void EnabledFalseLeavesThePluginIdle()
