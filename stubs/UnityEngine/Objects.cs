@@ -38,7 +38,6 @@ namespace UnityEngine
             foreach (Type type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
         public Transform transform { get; private set; }
-        public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && (!transform.parent || transform.parent.gameObject.activeInHierarchy); } }
         internal override bool InScene { get { return activeInHierarchy; } }
         public void SetActive(bool value) { active = value; }
