@@ -77,8 +77,9 @@ namespace ValvoDex.Supermarket.Example
             if (clockSetAt >= 0) Shop.Clock.text = TimeSpan.FromMinutes((clockStart + (int)(Time.realtimeSinceStartupAsDouble - clockSetAt)) % 1440).ToString(@"hh\:mm");
             loader.SendMessage("Update");
             GUI.drawn.Clear(); loader.SendMessage("OnGUI");
-            if (banner != GUI.drawn.Count > 0) Console.WriteLine(GUI.drawn.Count > 0 ? "[banner] " + GUI.drawn[0] : "[banner hidden]");
-            banner = GUI.drawn.Count > 0; Input.keysDown.Clear();
+            bool shown = GUI.drawn.Count > 0;
+            if (shown != banner) Console.WriteLine(shown ? "[banner] " + GUI.drawn[0] : "[banner hidden]");
+            banner = shown; Input.keysDown.Clear();
         }
         /// <summary>Runs one command and then a frame; false on quit.</summary>
         public bool Command(string line)
