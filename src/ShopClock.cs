@@ -64,16 +64,16 @@ namespace ValvoDex.Supermarket {
             TextKind candidateKind = null;
             int minute = -1;
 
-            foreach (var type in kinds) {
+            foreach (var textKind in kinds) {
                 // A UI package whose assembly is absent gives null types here and is skipped.
-                if (type.Text == null) continue;
+                if (textKind.Text == null) continue;
 
-                var objects = UnityEngine.Object.FindObjectsByType(type.Label, FindObjectsSortMode.None);
+                var objects = UnityEngine.Object.FindObjectsByType(textKind.Label, FindObjectsSortMode.None);
 
                 foreach (var found in objects) {
                     var behaviour = found as Behaviour;
                     int value;
-                    if (!ReadMinute(behaviour, type, out value)) continue;
+                    if (!ReadMinute(behaviour, textKind, out value)) continue;
 
                     // Two matching labels make the reading ambiguous, so binding is dropped rather
                     // than picking one.
@@ -83,7 +83,7 @@ namespace ValvoDex.Supermarket {
                     }
 
                     candidate = behaviour;
-                    candidateKind = type;
+                    candidateKind = textKind;
                     minute = value;
                 }
             }
@@ -125,10 +125,10 @@ namespace ValvoDex.Supermarket {
             var transform = candidate.transform as RectTransform;
             if (transform == null) return false;
 
-            var widget = candidate.GetComponentInParent<Canvas>();
-            if (!widget || !widget.isActiveAndEnabled) return false;
+            var parentCanvas = candidate.GetComponentInParent<Canvas>();
+            if (!parentCanvas || !parentCanvas.isActiveAndEnabled) return false;
 
-            var canvas = widget.rootCanvas;
+            var canvas = parentCanvas.rootCanvas;
             if (!canvas || !canvas.isActiveAndEnabled || canvas.targetDisplay != 0 ||
                 canvas.renderMode == RenderMode.WorldSpace) return false;
 
@@ -152,10 +152,10 @@ namespace ValvoDex.Supermarket {
                     return false;
             }
 
-            foreach (var type in kinds) {
+            foreach (var textKind in kinds) {
                 // Text inside input fields or objects named like chat is rejected, so typed times
                 // are not mistaken for the clock.
-                if (type.Input != null && candidate.GetComponentInParent(type.Input)) return false;
+                if (textKind.Input != null && candidate.GetComponentInParent(textKind.Input)) return false;
             }
 
             for (var current = candidate.transform; current; current = current.parent) {
