@@ -90,7 +90,7 @@ namespace ValvoDex.Supermarket
             // high, top at y 86.4.
             bannerStyle.fontSize = Mathf.Max(16, Mathf.RoundToInt(Mathf.Min(Screen.height / 26f, Screen.width / 22f)));
             float width = Mathf.Min(Screen.width, bannerStyle.fontSize * 18f);
-            GUI.Box(new Rect((Screen.width - width) / 2, Screen.height * 0.08f, width, bannerStyle.fontSize * 2), "Staff call: till check, please!", bannerStyle);
+            GUI.Box(new Rect((Screen.width - width) / 2, Screen.height * 0.08f, width, bannerStyle.fontSize * 2), NativeAnnouncement.Line, bannerStyle);
         }
         private void OnDestroy() { Stop(); }
         /// <summary>
